@@ -331,7 +331,9 @@ namespace NotificationApp.Services
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 cts.CancelAfter(TimeSpan.FromSeconds(10));
                 
-                return await httpClient.GetByteArrayAsync(fullUrl, cts.Token);
+                using var response = await httpClient.GetAsync(fullUrl, cts.Token);
+                response.EnsureSuccessStatusCode();
+                return await response.Content.ReadAsByteArrayAsync();
             }
             catch (OperationCanceledException)
             {
