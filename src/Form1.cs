@@ -393,26 +393,26 @@ namespace NotificationApp
             lblPrintedCount = AddLabel("lblPrintedCount", "Printed: 0", 850, 10, 150);
             AddButton("btnTestPrint", "Test print", 1030, 5, 150, Color.FromArgb(80, 80, 80), BtnTestPrint_Click);
 
-            AddLabel(null, "Tables", 10, 45, 280);
+            AddLabel("lblTables", "Tables", 10, 45, 280);
             lstTables = AddList("lstTables", 10, 70, 280, 300, ("Table", 150), ("Orders", 60), ("Unread", 60));
             lstTables.SelectedIndexChanged += LstTables_SelectedIndexChanged;
             // A click on the table already selected reads the orders that came in since.
             lstTables.Click += LstTables_SelectedIndexChanged;
 
-            AddLabel(null, "Orders", 300, 45, 280);
+            AddLabel("lblOrders", "Orders", 300, 45, 280);
             lstOrders = AddList("lstOrders", 300, 70, 280, 300, ("Order", 90), ("Time", 80), ("Status", 100));
             lstOrders.SelectedIndexChanged += (s, e) => ShowSelectedOrder(lstOrders);
 
-            AddLabel(null, "Pickup orders", 10, 380, 570);
+            AddLabel("lblPickupOrders", "Pickup orders", 10, 380, 570);
             lstPickupOrders = AddList("lstPickupOrders", 10, 405, 570, 150,
                 ("Order", 90), ("Customer", 150), ("Phone", 130), ("Status", 100), ("Time", 80));
             lstPickupOrders.SelectedIndexChanged += (s, e) => ShowSelectedOrder(lstPickupOrders);
 
-            AddLabel(null, "Waiter calls", 10, 565, 420);
+            AddLabel("lblWaiterCalls", "Waiter calls", 10, 565, 420);
             lstWaiterCalls = AddList("lstWaiterCalls", 10, 590, 420, 120, ("Table", 150), ("Called", 80), ("Notes", 180));
             AddButton("btnAcknowledge", "Acknowledge", 440, 590, 140, Color.FromArgb(139, 0, 0), BtnAcknowledge_Click);
 
-            AddLabel(null, "Order details", 590, 45, 380);
+            AddLabel("lblDetails", "Order details", 590, 45, 380);
             txtDetails = new TextBox
             {
                 Name = "txtDetails",
@@ -455,7 +455,7 @@ namespace NotificationApp
             lblMessage.Height = 60;
         }
 
-        private Label AddLabel(string? name, string text, int x, int y, int width)
+        private Label AddLabel(string name, string text, int x, int y, int width)
         {
             var label = new Label
             {
