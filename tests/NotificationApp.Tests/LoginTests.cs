@@ -11,11 +11,10 @@ namespace NotificationApp.Tests
     {
         private readonly string savedKeysFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SavedKeys.txt");
 
-        private void WithBackend(Action body) => OnUiThread(() =>
+        private void WithBackend(Action body) => Run(stand =>
         {
             File.Delete(savedKeysFile);
-            using (new Stand())
-                body();
+            body();
             File.Delete(savedKeysFile);
         });
 

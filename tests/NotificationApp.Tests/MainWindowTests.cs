@@ -15,21 +15,19 @@ namespace NotificationApp.Tests
         private Form1 form = null!;
 
         /// <summary>Opens the main window as Program does after the login, until the body ends.</summary>
-        private void WithMainWindow(Action body) => OnUiThread(() =>
+        private void WithMainWindow(Action body) => Run(newStand =>
         {
-            using (stand = new Stand())
+            stand = newStand;
+            form = new Form1("DEMO-BISTRO", 1, "Demo Bistro");
+            form.Show();
+            try
             {
-                form = new Form1("DEMO-BISTRO", 1, "Demo Bistro");
-                form.Show();
-                try
-                {
-                    WaitFor(() => List("lstTables").Items.Count > 0, "the first poll");
-                    body();
-                }
-                finally
-                {
-                    form.Close();
-                }
+                WaitFor(() => List("lstTables").Items.Count > 0, "the first poll");
+                body();
+            }
+            finally
+            {
+                form.Close();
             }
         });
 

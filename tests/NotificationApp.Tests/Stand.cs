@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using NotificationApp.Stubs;
@@ -104,6 +105,20 @@ namespace NotificationApp.Tests
             done.Wait();
             if (failure != null)
                 ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        /// <summary>Runs the body on the UI thread against a new stand.</summary>
+        public static void Run(Action<Stand> body) => OnUiThread(() =>
+        {
+            using var stand = new Stand();
+            body(stand);
+        });
+
+        /// <summary>Pumps the UI thread until the task is done, then gives its result.</summary>
+        public static T Await<T>(Task<T> task)
+        {
+            WaitFor(() => task.IsCompleted, "the task");
+            return task.Result;
         }
 
         public static T Find<T>(Form form, string name) where T : Control => (T)form.Controls[name];
