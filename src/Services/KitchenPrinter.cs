@@ -230,7 +230,7 @@ namespace NotificationApp.Services
                         }
                     }
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
                 catch (Exception ex) { EmitStatus($"Polling error: {ex.Message}"); }
 
                 try { await Task.Delay(pollInterval, token); }

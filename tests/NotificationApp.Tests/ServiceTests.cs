@@ -43,6 +43,28 @@ namespace NotificationApp.Tests
         });
 
         [Fact]
+        public async Task PollingGoesOnAfterARequestTimesOut()
+        {
+            // No stand: a listener on ApiBaseUrl's port takes the polls and never answers.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, BackendPort);
+            listener.Start();
+            try
+            {
+                using var service = new KitchenPrinterService("DEMO-BISTRO");
+                var statuses = new List<string>();
+                service.StatusChanged += (s, status) => { lock (statuses) statuses.Add(status); };
+                service.Start();
+                using var first = await listener.AcceptTcpClientAsync();
+                // The client gives up after its 30 s timeout, then polls again.
+                var second = listener.AcceptTcpClientAsync();
+                Assert.Same(second, await Task.WhenAny(second, Task.Delay(45000)));
+                (await second).Dispose();
+                lock (statuses) Assert.Contains(statuses, s => s.StartsWith("Polling error"));
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
         public void TestPrintNeedsAPrinter() => Run(stand =>
         {
             using var service = new KitchenPrinterService("CORNER-CAFE");
