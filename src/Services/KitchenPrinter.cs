@@ -315,7 +315,7 @@ namespace NotificationApp.Services
             var path = ok ? "ack" : "fail";
             var url = $"{apiBaseUrl}/notification-app/print-jobs/{jobId}/{path}";
             object body = ok
-                ? (object)new { establishment_key = establishmentKey }
+                ? new { establishment_key = establishmentKey }
                 : new { establishment_key = establishmentKey, error = error };
             var json = JsonConvert.SerializeObject(body);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
